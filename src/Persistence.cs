@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using HideName.Domain; namespace HideName.Persistence;
+public interface IAtomicFile{string Read(string path);void Write(string path,string text);}
 public sealed class AtomicFile:IAtomicFile
 {
  /// <summary>

@@ -7,6 +7,10 @@ using System;
 using System.Collections.Generic;
 using HideName.Domain;
 namespace HideName.Equipment;
+/// <summary>
+/// Reports prefabs worn in slots the game's own equipment does not hold.
+/// </summary>
+public interface IServerEquipmentProvider { IEnumerable<string> GetEquippedPrefabs(ZDO zdo); }
 public static class EquipmentIntegration
 {
     static readonly List<IServerEquipmentProvider> providers = new();
