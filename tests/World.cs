@@ -26,9 +26,13 @@ internal sealed class World : IDisposable
     public readonly GameObject Loader = new("loader"), Gui = new("gui");
     public readonly Player Local;
     private readonly List<Remote> remotes = new();
+    private readonly TextWriter stdout = System.Console.Out;
+    /// <summary>What the plug-in and the stand-ins printed: log lines, chat, console.</summary>
+    public readonly StringWriter Output = new();
 
     public World(bool server = true, params string[] admins)
     {
+        System.Console.SetOut(Output);
         Paths.BepInExRootPath = Path.Combine(Dir, "BepInEx");
         Paths.ConfigPath = Path.Combine(Dir, "BepInEx", "config");
         Time.unscaledTime = 100;
@@ -50,6 +54,8 @@ internal sealed class World : IDisposable
 
     public Session Session => Plugin.Instance.Session;
     public string Data(string file) => Path.Combine(Paths.ConfigPath, "HideNameData", file);
+    public ZDOID LocalId => Local.GetComponent<ZNetView>().GetZDO().m_uid;
+    public string Last(Terminal terminal) => terminal.m_chatBuffer.LastOrDefault();
     public void Cheats() { Console.instance.m_cheat = true; Player.m_debugMode = true; }
 
     public void Tick()
@@ -94,6 +100,7 @@ internal sealed class World : IDisposable
         foreach (var player in Player.s_players.ToArray()) player.SendMessage("OnDestroy");
         Player.m_debugMode = false;
         ZNet.instance = null;
+        System.Console.SetOut(stdout);
         Directory.Delete(Dir, true);
     }
 }
