@@ -96,7 +96,7 @@ internal sealed class World : IDisposable
     public void Dispose()
     {
         Loader.SendMessage("OnDestroy");
-        foreach (var remote in remotes) remote.Rpc.GetSocket().Close();
+        foreach (var remote in remotes) remote.Rpc.m_socket.Close();
         foreach (var player in Player.s_players.ToArray()) player.SendMessage("OnDestroy");
         Player.m_debugMode = false;
         ZNet.instance = null;

@@ -41,7 +41,6 @@ public sealed class ZPackage
     public void Write(int v) => writer.Write(v);
     public void Write(long v) => writer.Write(v);
     public void Write(bool v) => writer.Write(v);
-    public void Write(float v) => writer.Write(v);
     public void Write(string v) => writer.Write(v);
     public void Write(ZDOID v) { writer.Write(v.UserID); writer.Write(v.ID); }
     public void Write(Vector3 v) { writer.Write(v.x); writer.Write(v.y); writer.Write(v.z); }
@@ -49,7 +48,6 @@ public sealed class ZPackage
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
     public bool ReadBool() => reader.ReadBoolean();
-    public float ReadSingle() => reader.ReadSingle();
     public string ReadString() => reader.ReadString();
     public ZDOID ReadZDOID() => new(reader.ReadInt64(), reader.ReadUInt32());
     public Vector3 ReadVector3() => new(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -135,7 +133,6 @@ public sealed class ZRpc
     private readonly Dictionary<int, Action<ZRpc, ZPackage>> handlers = new();
     public ZRpc(ISocket socket) => m_socket = socket;
     public ISocket m_socket { get; }
-    public ISocket GetSocket() => m_socket;
 
     public void Register<T>(string name, Action<ZRpc, T> action) => handlers[name.GetStableHashCode()] = (rpc, p) => action(rpc, Read<T>(p));
     public void Register<T1, T2>(string name, Action<ZRpc, T1, T2> action) => handlers[name.GetStableHashCode()] = (rpc, p) => { var a = Read<T1>(p); action(rpc, a, Read<T2>(p)); };

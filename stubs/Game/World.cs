@@ -67,7 +67,7 @@ public sealed class ZNet
         peer.m_rpc.Invoke("PeerInfo", OwnInfo());
     }
 
-    /// <summary>Hands on the peer's socket, for the host's own tests of a remote end.</summary>
+    /// <summary>Adds a peer on a connected socket: accepted and outgoing connections both come here.</summary>
     public ZNetPeer AddPeer(ISocket socket)
     {
         var peer = new ZNetPeer(socket);
@@ -106,7 +106,8 @@ public sealed class ZNet
     {
         peer.m_socket.Close();
         peers.Remove(peer);
-        foreach (var zdo in ZDOMan.instance.GetAll().Where(z => z.GetOwner() == peer.m_uid || !server).ToArray()) if (zdo.GetOwner() != uid) ZDOMan.instance.Remove(zdo.m_uid);
+        // A server drops the objects that peer owned; a client that lost its server drops every object it did not own.
+        foreach (var zdo in ZDOMan.instance.GetAll().Where(z => z.GetOwner() != uid && (!server || z.GetOwner() == peer.m_uid)).ToArray()) ZDOMan.instance.Remove(zdo.m_uid);
         System.Console.WriteLine("[net] disconnected " + (peer.m_playerName.Length > 0 ? peer.m_playerName : "peer"));
     }
 
