@@ -55,7 +55,8 @@ public sealed class Plugin : BaseUnityPlugin
 
     private void OnDestroy()
     {
-        ConsoleRegistration.Remove();
+        // A failed Awake never registered the command, and the registration fields may be missing.
+        if (!failed) ConsoleRegistration.Remove();
         Session?.Dispose();
         EquipmentIntegration.Clear();
         if (harmony != null) harmony.UnpatchSelf();
