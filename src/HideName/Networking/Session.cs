@@ -240,7 +240,7 @@ internal sealed class Session : IDisposable
             {
                 if (helloStarted < 0) helloStarted = now;
                 if (now - helloStarted >= 20) { nextHello = float.PositiveInfinity; Private("HideName server handshake timed out. Verify the server version, then reconnect."); }
-                else { nextHello = now + Math.Min(4, 1 << Math.Min(helloAttempts++, 2)); serverRpc.Invoke(Hello, Protocol, "0.3.0"); }
+                else { nextHello = now + Math.Min(4, 1 << Math.Min(helloAttempts++, 2)); serverRpc.Invoke(Hello, Protocol, Plugin.Version); }
             }
             // Runs while the gate reports a negative revision or a recovery is pending;
             // RequestSnapshot applies its own throttle.
@@ -278,7 +278,7 @@ internal sealed class Session : IDisposable
             if (LegacyData.CopyConfiguration(Path.Combine(legacyDirectory, "config.yaml"), configPath, files)) WarnOnce("migration-config", "HideName rules copied to config/HideNameData; the original was preserved.");
             // Creates an empty rule file when none exists, so the upgrade and apply below always
             // have input.
-            if (!File.Exists(configPath)) files.Write(configPath, "schemaVersion: 2\nequipmentRules: []\n");
+            if (!File.Exists(configPath)) files.Write(configPath, RuleConfiguration.Empty);
             string original = files.Read(configPath), upgraded = RuleConfiguration.Upgrade(original);
             // The file is rewritten only when the upgrade changed its text.
             if (upgraded != original) files.Write(configPath, upgraded);
@@ -293,23 +293,7 @@ internal sealed class Session : IDisposable
         {
             string examplePath = Path.Combine(directory, "config.example.yaml");
             // Written only when absent, so edits to the example are kept.
-            if (!File.Exists(examplePath)) files.Write(examplePath, """
-# Example only: this file is not loaded automatically.
-# Copy rules to config.yaml and replace the fictional prefab names.
-# Any listed equipped item activates the rule; inventory/hotbar does not.
-# Optional color overrides the personal color only while equipped.
-schemaVersion: 2
-equipmentRules:
-  - id: "hide-identity-helmets"
-    displayName: "???"
-    equippedItems:
-      - "Helmet1"
-      - "Helmet2"
-      - "Helmet3"
-    priority: 100
-    # color: "#66CCFF"
-
-""");
+            if (!File.Exists(examplePath)) files.Write(examplePath, RuleConfiguration.Example);
         }
         catch (Exception ex) { WarnOnce("example-write", "Could not generate the equipment example: " + ex.GetType().Name); }
     }
@@ -351,7 +335,7 @@ equipmentRules:
         // A hello can arrive before Tick has started the server, so storage and rules are set up
         // here first.
         if (!serverStarted) StartServer();
-        if (protocol != Protocol || version != "0.3.0" || connection.Peer.m_socket is not ZSteamSocket)
+        if (protocol != Protocol || version != Plugin.Version || connection.Peer.m_socket is not ZSteamSocket)
         { Reject(connection, "Incompatible HideName: requires 0.3.0, protocol 2 and Steam transport without crossplay."); return; }
         // A repeated hello from a Ready peer gets the same session and a full snapshot again, at
         // most every 2 s. This lets a client that missed its welcome recover.
@@ -868,7 +852,7 @@ equipmentRules:
         connections.Clear(); roster.Clear(); publicAppearances.Clear(); publicObjects.Clear(); warned.Clear();
         // Rules fall back to an empty list, and every server and client field returns to its
         // starting value for the next instance.
-        ClearClient(); database = null; reload = null; configuration.Apply("schemaVersion: 2\nequipmentRules: []\n"); net = null; serverRpc = null; serverStarted = false; revision = chatSequence = sentStates = sentBytes = 0; nextTick = nextReload = nextPrefabCheck = 0; localRequests = new(); requestId = 0; localNextChat = 0;
+        ClearClient(); database = null; reload = null; configuration.Apply(RuleConfiguration.Empty); net = null; serverRpc = null; serverStarted = false; revision = chatSequence = sentStates = sentBytes = 0; nextTick = nextReload = nextPrefabCheck = 0; localRequests = new(); requestId = 0; localNextChat = 0;
     }
 
     private static void Unregister(ZRpc rpc) { foreach (string method in methods) rpc.Unregister(method); }
