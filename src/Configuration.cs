@@ -26,17 +26,17 @@ public sealed class RuleConfiguration
  foreach(object value in StrictYaml.List(root[list]))
  {
   Dictionary<string,object> map=StrictYaml.Map(value);
-  string ktId=v1?"Id":"id",ktName=v1?"NovoNome":"displayName",ktItems=v1?"ItemEquipado":"equippedItems",ktPriority=v1?"Prioridade":"priority",ktColor=v1?"Cor":"color";
-  StrictYaml.Keys(map,ktId,ktName,ktItems,ktPriority,ktColor);
-  long priority=StrictYaml.Number(map,ktPriority);
+  string idKey=v1?"Id":"id",nameKey=v1?"NovoNome":"displayName",itemsKey=v1?"ItemEquipado":"equippedItems",priorityKey=v1?"Prioridade":"priority",colorKey=v1?"Cor":"color";
+  StrictYaml.Keys(map,idKey,nameKey,itemsKey,priorityKey,colorKey);
+  long priority=StrictYaml.Number(map,priorityKey);
   // The bound of plus or minus 1,000,000 keeps the int cast below exact.
   if(priority< -1000000||priority>1000000)throw new FormatException("Priority is outside the allowed range.");
-  EquipmentRule rule=new(){Id=TextPolicy.RuleId(StrictYaml.String(map,ktId)),Name=TextPolicy.Name(StrictYaml.String(map,ktName)),Priority=(int)priority,Color=map.ContainsKey(ktColor)?TextPolicy.Color(StrictYaml.String(map,ktColor)):null};
+  EquipmentRule rule=new(){Id=TextPolicy.RuleId(StrictYaml.String(map,idKey)),Name=TextPolicy.Name(StrictYaml.String(map,nameKey)),Priority=(int)priority,Color=map.ContainsKey(colorKey)?TextPolicy.Color(StrictYaml.String(map,colorKey)):null};
   // The checks run before adding, so rule ids must be unique and the 257th rule throws. The items
   // key is required.
-  if(!ids.Add(rule.Id)||result.Count>=256||!map.ContainsKey(ktItems))throw new FormatException("Duplicate rule or invalid limit.");
+  if(!ids.Add(rule.Id)||result.Count>=256||!map.ContainsKey(itemsKey))throw new FormatException("Duplicate rule or invalid limit.");
   // Items must be strings and unique after TextPolicy.Prefab, and adding a 129th item throws.
-  foreach(object item in StrictYaml.List(map[ktItems])) { if(!(item is string raw) || !rule.Items.Add(TextPolicy.Prefab(raw)) || rule.Items.Count>128) throw new FormatException("Invalid or duplicate prefab list.");}
+  foreach(object item in StrictYaml.List(map[itemsKey])) { if(!(item is string raw) || !rule.Items.Add(TextPolicy.Prefab(raw)) || rule.Items.Count>128) throw new FormatException("Invalid or duplicate prefab list.");}
   if(rule.Items.Count==0)throw new FormatException("Rule has no equipped items.");
   result.Add(rule);
  } return result;

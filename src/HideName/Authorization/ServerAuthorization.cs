@@ -35,7 +35,7 @@ internal static class ServerAuthorization
     {
         if (!(peer.m_socket is ZSteamSocket)) throw new UnauthorizedAccessException("HideName supports Steam transport only; crossplay is unsupported.");
         var account = peer.m_socket.GetHostName();
-        PlayerDatabaseIdentity(account);
+        ValidateAccount(account);
         return account;
     }
 
@@ -46,9 +46,9 @@ internal static class ServerAuthorization
         // culture, so it comes out as plain decimal digits.
         if (user == null || user.UserId.m_platform != "Steam" || !user.UserId.TryParseAsUInt64(out var value)) throw new UnauthorizedAccessException("Host must use a Steam identity.");
         var account = value.ToString(CultureInfo.InvariantCulture);
-        PlayerDatabaseIdentity(account);
+        ValidateAccount(account);
         return account;
     }
 
-    private static void PlayerDatabaseIdentity(string account) => PlayerDatabase.ValidateIdentity(new PlayerRecord { Account = account, Character = 1L });
+    private static void ValidateAccount(string account) => PlayerDatabase.ValidateIdentity(new PlayerRecord { Account = account, Character = 1L });
 }
