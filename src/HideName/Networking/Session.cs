@@ -176,8 +176,7 @@ internal sealed class Session : IDisposable
         foreach (ZNetPeer peer in peers)
             if (peer.m_rpc != null) Register(peer.m_rpc);
         // Iterates a copy because entries are removed inside the loop.
-        DeferredChat[] queued = deferred.ToArray();
-        foreach (DeferredChat chat in queued)
+        foreach (DeferredChat chat in deferred.ToArray())
         {
             // Example: queued at 100 s gives Until 110; the first pass after 110 drops it with one
             // warning.
@@ -188,8 +187,7 @@ internal sealed class Session : IDisposable
             }
             else if (RenderChat(chat.Id, chat.Sender, chat.Position, chat.Type, chat.Text, chat.Appearance, false)) deferred.Remove(chat);
         }
-        KeyValuePair<ZRpc, Connection>[] connectionItems = connections.ToArray();
-        foreach (KeyValuePair<ZRpc, Connection> item in connectionItems)
+        foreach (KeyValuePair<ZRpc, Connection> item in connections.ToArray())
         {
             // A connection whose peer left the peer list loses its handlers and its entry.
             if (!peers.Contains(item.Value.Peer)) { Unregister(item.Key); connections.Remove(item.Key); }
@@ -655,7 +653,7 @@ internal sealed class Session : IDisposable
         // Host commands and each peer keep separate windows, so ids from different sources never
         // collide.
         RequestWindow window = local ? localRequests : connection.Requests;
-        if (!window.Begin(id, Time.unscaledTime, out string duplicate)) { SendReply(connection, id, duplicate, local, feedback); return; }
+        if (!window.Begin(id, Time.unscaledTime, out string prior)) { SendReply(connection, id, prior, local, feedback); return; }
         string message;
         try
         {

@@ -8,7 +8,6 @@ using System.Collections;
 using System.Reflection;
 using System.Collections.Generic;
 using Splatform;
-using System.Reflection;
 using TMPro;
 using UnityEngine;
 using HarmonyLib;
@@ -60,7 +59,7 @@ internal static class HudPresentation
         // Destroyed huds can remain until the panel prunes them; drop only dead references.
         var dead = new List<TMP_Text>();
         foreach (var pair in originals) if (pair.Key == null) dead.Add(pair.Key);
-        foreach (var pair in dead) originals.Remove(pair);
+        foreach (var text in dead) originals.Remove(text);
     }
     public static void Restore()
     {
