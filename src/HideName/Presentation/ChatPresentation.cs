@@ -34,14 +34,14 @@ internal static class ChatPresentation
     {
         if (!(terminal is Chat) || type == Talker.Type.Ping) return false;
         // A non-null Current is used for every message, whoever sent it.
-        var identity = Current ?? Plugin.Instance?.Session?.ForPlatform(user);
-        if (identity == null) return false; // Non-HideName peers keep Valheim formatting.
+        var appearance = Current ?? Plugin.Instance?.Session?.ForPlatform(user);
+        if (appearance == null) return false; // Non-HideName peers keep Valheim formatting.
         // E.g. a shout "hi" becomes "HI" in yellow, and a whisper is lower-cased in white at alpha
         // BF, about 75%.
         var message = type == Talker.Type.Shout ? text.ToUpper() : type == Talker.Type.Whisper ? text.ToLowerInvariant() : text;
         var messageColor = type == Talker.Type.Shout ? "#FFFF00FF" : type == Talker.Type.Whisper ? "#FFFFFFBF" : "#FFFFFFFF";
         var prefix = timestamp ? "[" + DateTime.Now.ToString("MM-dd-yyyy HH:mm:ss") + "] " : "";
-        terminal.AddString(prefix + "<color=" + (identity.Color ?? "orange") + ">" + TextPolicy.Safe(identity.Name) + "</color>: <color=" + messageColor + ">" + message + "</color>");
+        terminal.AddString(prefix + "<color=" + (appearance.Color ?? "orange") + ">" + TextPolicy.Safe(appearance.Name) + "</color>: <color=" + messageColor + ">" + message + "</color>");
         return true;
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Replaces the name labels on player HUDs with aliases and puts the game's label back when a
  * player no longer has one. Refresh walks the HUD dictionary on each call and looks up the
- * identity by the player's network object id. It records each label's first text, colour and
+ * appearance by the player's network object id. It records each label's first text, colour and
  * rich-text flag in originals, so Restore or a later refresh can undo the change.
  */
 using System.Collections;
@@ -35,8 +35,8 @@ internal static class HudPresentation
             // Labels that aren't TMP_Text, and players without a valid network view, are left
             // untouched.
             if (text == null || view == null || !view.IsValid()) continue;
-            var identity = Plugin.Instance?.Session?.ForObject(view.GetZDO().m_uid);
-            if (identity == null)
+            var appearance = Plugin.Instance?.Session?.ForObject(view.GetZDO().m_uid);
+            if (appearance == null)
             {
                 if (originals.TryGetValue(text, out var prior)) { text.text = prior.Text; text.color = prior.Color; text.richText = prior.Rich; originals.Remove(text); }
                 continue;
@@ -51,10 +51,10 @@ internal static class HudPresentation
             // Rich text is turned off so markup inside an alias shows literally instead of styling
             // the label.
             text.richText = false;
-            text.text = TextPolicy.Safe(identity.Name);
+            text.text = TextPolicy.Safe(appearance.Name);
             // An alias colour that is missing or fails to parse falls back to the label's saved
             // colour.
-            text.color = identity.Color != null && ColorUtility.TryParseHtmlString(identity.Color, out var parsed) ? parsed : state.Color;
+            text.color = appearance.Color != null && ColorUtility.TryParseHtmlString(appearance.Color, out var parsed) ? parsed : state.Color;
         }
         // Destroyed huds can remain until the panel prunes them; drop only dead references.
         var dead = new List<TMP_Text>();

@@ -1,7 +1,7 @@
 /*
  * Shows aliases in the connect panel's player list. Refresh runs after each panel update while the
  * panel is visible. It pairs each row's "name" label with the player-list entry at the same index
- * and swaps in the alias and colour of the identity found by character id, keeping the label's
+ * and swaps in the alias and colour of the appearance found by character id, keeping the label's
  * prior colour and rich-text flag in originals.
  */
 using System.Collections.Generic;
@@ -33,8 +33,8 @@ internal static class PlayerListPresentation
             var child = rows[i].transform.Find("name");
             var text = child == null ? null : child.GetComponent<TMP_Text>();
             if (text == null) continue;
-            var identity = Plugin.Instance?.Session?.ForObject(players[i].m_characterID);
-            if (identity == null)
+            var appearance = Plugin.Instance?.Session?.ForObject(players[i].m_characterID);
+            if (appearance == null)
             {
                 // When the alias goes away, only colour and rich text are put back here, not the
                 // text.
@@ -48,8 +48,8 @@ internal static class PlayerListPresentation
             }
             state.Text = text.text;
             text.richText = false;
-            text.text = TextPolicy.Safe(identity.Name);
-            text.color = identity.Color != null && ColorUtility.TryParseHtmlString(identity.Color, out var parsed) ? parsed : state.Color;
+            text.text = TextPolicy.Safe(appearance.Name);
+            text.color = appearance.Color != null && ColorUtility.TryParseHtmlString(appearance.Color, out var parsed) ? parsed : state.Color;
         }
         var dead = new List<TMP_Text>();
         foreach (var pair in originals) if (pair.Key == null) dead.Add(pair.Key);
