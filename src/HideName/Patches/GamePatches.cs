@@ -86,8 +86,8 @@ internal static class SlashCompletionPatch
         if (!(__instance is Console) || __instance.m_input == null || !__instance.m_input.isFocused) return true;
         var text = __instance.m_input.text.TrimStart();
         if (!text.StartsWith("/", StringComparison.Ordinal) || !ZInput.GetKeyDown(KeyCode.Tab)) return true;
-        // True when no space or tab follows the command, e.g. "/alias" completes the command word
-        // while "/alias Bo" completes an argument.
+        // True when no space or tab follows the command, e.g. /hid completes the command word
+        // while /hidename "Bo completes an argument.
         var first = text.IndexOfAny(new[] { ' ', '\t' }) < 0;
         return !ConsoleRegistration.Tab(__instance, first);
     }
